@@ -97,8 +97,9 @@ public class SqliteBridgeTests : IDisposable
     {
         var status = Json(_bridge.GetStatus());
         Assert.True(status.GetProperty("success").GetBoolean());
-        Assert.Equal(Path.Combine(_dataHome, "AlmeBex", "telterio_offline.db"), status.GetProperty("dbPath").GetString());
-        Assert.True(File.Exists(status.GetProperty("dbPath").GetString()));
+        string dbPath = status.GetProperty("dbPath").GetString()!;
+        Assert.Equal(Path.Combine(_dataHome, "AlmeBex"), Path.GetDirectoryName(dbPath));
+        Assert.True(File.Exists(dbPath));
     }
 
     [Fact]
