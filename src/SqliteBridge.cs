@@ -201,17 +201,17 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
                 conn.Open();
 
                 using var cmd = conn.CreateCommand();
-                // On conflict, only order_data, total_amount and created_at are replaced. store_id
-                // and is_synced keep their stored values, so re-saving an order that is already
-                // synced leaves it marked synced. Because created_at is refreshed, a re-saved
-                // unsynced order moves to the end of the ORDER BY created_at list in
-                // GetUnsyncedOrders.
+                // On conflict, order_data, total_amount and created_at are replaced and is_synced
+                // goes back to 0, so an order edited after it was synced is sent again. store_id
+                // keeps its stored value. Because created_at is refreshed, a re-saved order moves
+                // to the end of the ORDER BY created_at list in GetUnsyncedOrders.
                 cmd.CommandText = @"
     INSERT INTO orders (id, store_id, order_data, total_amount, is_synced, created_at)
     VALUES ($id, $store_id, $order_data, $total_amount, 0, $created_at)
     ON CONFLICT(id) DO UPDATE SET
         order_data = $order_data,
         total_amount = $total_amount,
+        is_synced = 0,
         created_at = $created_at;";
 
                 cmd.Parameters.AddWithValue("$id", orderId);

@@ -141,13 +141,13 @@ public class SqliteBridgeTests : IDisposable
     }
 
     [Fact]
-    public void SyncedOrderSavedAgainStaysSynced()
+    public void SyncedOrderSavedAgainGoesBackToTheOutbox()
     {
         _bridge.SaveOfflineOrder("o1", "s1", "{}", 1);
         _bridge.MarkOrderSynced("o1");
         _bridge.SaveOfflineOrder("o1", "s1", "{\"edited\":true}", 2);
 
-        Assert.Empty(Json(_bridge.GetUnsyncedOrders()).GetProperty("orders").EnumerateArray());
+        Assert.Equal("{\"edited\":true}", Json(_bridge.GetUnsyncedOrders()).GetProperty("orders")[0].GetProperty("order_data").GetString());
     }
 
     [Fact]
