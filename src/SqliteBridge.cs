@@ -303,20 +303,20 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
             try
             {
                 // Only table names from the fixed list reach the interpolated SQL, and values are
-                // passed only as parameters. The write also assumes the table has id, store_id and
-                // updated_at columns.
+                // passed only as parameters. Only the key, store and time columns that the table
+                // has are written.
                 string safeTable = SanitizeTableName(tableName);
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
 
                 using var cmd = conn.CreateCommand();
                 string columnName = GetContentColumnName(safeTable);
+                var written = GetGenericColumns(conn, safeTable, columnName);
                 cmd.CommandText = $@"
-    INSERT INTO {safeTable} (id, store_id, {columnName}, updated_at)
-    VALUES ($id, $store_id, $json_payload, $updated_at)
-    ON CONFLICT(id) DO UPDATE SET
-        {columnName} = $json_payload,
-        updated_at = $updated_at;";
+    INSERT INTO {safeTable} ({written.Columns})
+    VALUES ({written.Values})
+    ON CONFLICT({written.Key}) DO UPDATE SET
+        {written.Updates};";
 
                 cmd.Parameters.AddWithValue("$id", id);
                 cmd.Parameters.AddWithValue("$store_id", storeId ?? "");
@@ -341,6 +341,7 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
 
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
+                var written = GetGenericColumns(conn, safeTable, columnName);
 
                 // All items go in one transaction. If any insert or the deserialization throws,
                 // Commit is never reached, and disposing the transaction rolls back every row
@@ -349,11 +350,10 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
                 using var cmd = conn.CreateCommand();
                 cmd.Transaction = transaction;
                 cmd.CommandText = $@"
-    INSERT INTO {safeTable} (id, store_id, {columnName}, updated_at)
-    VALUES ($id, $store_id, $json_payload, $updated_at)
-    ON CONFLICT(id) DO UPDATE SET
-        {columnName} = $json_payload,
-        updated_at = $updated_at;";
+    INSERT INTO {safeTable} ({written.Columns})
+    VALUES ({written.Values})
+    ON CONFLICT({written.Key}) DO UPDATE SET
+        {written.Updates};";
 
                 // The payload must be a JSON array. A literal null yields no items, commits
                 // nothing and reports count 0. Any other non-array value throws and returns
@@ -402,18 +402,20 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
 
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
+                var (key, storeScoped, _, _, _) = GetGenericColumns(conn, safeTable, columnName);
 
                 using var cmd = conn.CreateCommand();
                 // An empty or null storeId matches every row, so the caller gets records from all
-                // stores. Any other value filters to that store only.
-                cmd.CommandText = $@"SELECT id, store_id, {columnName} FROM {safeTable} WHERE store_id = $store_id OR $store_id = ''";
+                // stores. Any other value filters to that store only. A table without a store_id
+                // column belongs to no store, and every row is returned.
+                cmd.CommandText = $@"SELECT {key}, {(storeScoped ? "store_id" : "NULL")}, {columnName} FROM {safeTable}{(storeScoped ? " WHERE store_id = $store_id OR $store_id = ''" : "")}";
                 cmd.Parameters.AddWithValue("$store_id", storeId ?? "");
 
                 using var reader = cmd.ExecuteReader();
                 var list = new List<string>();
                 while (reader.Read())
                 {
-                    // Only the JSON content column is returned. The id and store_id columns are
+                    // Only the JSON content column is returned. The key and store_id columns are
                     // selected but not included in the result.
                     list.Add(reader.GetString(2));
                 }
@@ -490,7 +492,8 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
 
         /// <summary>
         /// The result must be the JSON-holding column of the table that SanitizeTableName returned.
-        /// Names without a case here get product_json.
+        /// Tables without a case here, such as pos_payments, hold no JSON column, and the generic
+        /// methods refuse them.
         /// </summary>
         private static string GetContentColumnName(string tableName)
         {
@@ -506,7 +509,6 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
                 "product_modifiers" => "modifier_json",
                 "table_regions" => "region_json",
                 "restaurant_tables" => "table_json",
-                "pos_payments" => "amount",
                 "cash_drawer_transactions" => "drawer_json",
                 "register_shift_sessions" => "session_json",
                 "cari_customers" => "customer_json",
@@ -556,8 +558,33 @@ ON CONFLICT(kind, store_id, id) DO UPDATE SET
                 "pos_audit_logs" => "log_json",
                 "site_contents" => "content_json",
                 "store_settings" => "value_json",
-                _ => "product_json"
+                "sync_queue" => "payload_json",
+                _ => throw new NotSupportedException($"{tableName} tablosunda JSON sütunu yok")
             };
+        }
+
+        /// <summary>
+        /// The generic methods name only the columns the table has. Key is id, or key where the
+        /// table has no id (store_settings). The written columns are the key, store_id where the
+        /// table has one, the JSON column, and updated_at, else created_at, where it has either. A
+        /// row saved again goes back to is_synced 0 where the table has that column.
+        /// </summary>
+        private static (string Key, bool StoreScoped, string Columns, string Values, string Updates) GetGenericColumns(SqliteConnection conn, string tableName, string columnName)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT name FROM pragma_table_info($table)";
+            cmd.Parameters.AddWithValue("$table", tableName);
+            using var reader = cmd.ExecuteReader();
+            var names = new HashSet<string>();
+            while (reader.Read()) names.Add(reader.GetString(0));
+
+            string key = names.Contains("id") ? "id" : "key";
+            bool storeScoped = names.Contains("store_id");
+            string? time = names.Contains("updated_at") ? "updated_at" : names.Contains("created_at") ? "created_at" : null;
+            return (key, storeScoped,
+                $"{key}, {(storeScoped ? "store_id, " : "")}{columnName}{(time == null ? "" : ", " + time)}",
+                $"$id, {(storeScoped ? "$store_id, " : "")}$json_payload{(time == null ? "" : ", $updated_at")}",
+                $"{columnName} = $json_payload{(time == null ? "" : $", {time} = $updated_at")}{(names.Contains("is_synced") ? ", is_synced = 0" : "")}");
         }
 
         public string GetStatus()

@@ -151,6 +151,28 @@ public class SqliteBridgeTests : IDisposable
     }
 
     [Fact]
+    public void DomainTablesAreWrittenThroughTheColumnsTheyHave()
+    {
+        // stores has no store_id, orders has created_at for updated_at, store_settings is keyed by key.
+        _bridge.SaveGenericEntity("stores", "s1", "s1", "{\"id\":\"s1\"}");
+        _bridge.SaveBatchEntities("orders", "s1", "[{\"id\":\"o1\"}]");
+        _bridge.MarkOrderSynced("o1");
+        _bridge.SaveGenericEntity("orders", "o1", "s1", "{\"id\":\"o1\"}");
+        _bridge.SaveGenericEntity("store_settings", "theme", "s1", "{\"v\":1}");
+        _bridge.SaveBatchEntities("store_settings", "s1", "[{\"id\":\"theme\",\"v\":2}]");
+
+        Assert.Equal(new[] { "{\"id\":\"s1\"}" }, Records(_bridge.GetGenericEntities("stores", "s2")));
+        Assert.Equal(new[] { "{\"id\":\"o1\"}" }, Records(_bridge.GetGenericEntities("orders", "s1")));
+        Assert.Single(Json(_bridge.GetUnsyncedOrders()).GetProperty("orders").EnumerateArray());
+        Assert.Equal(new[] { "{\"id\":\"theme\",\"v\":2}" }, Records(_bridge.GetGenericEntities("store_settings", "s1")));
+        Assert.True(Json(_bridge.GetGenericEntities("sync_queue", "s1")).GetProperty("success").GetBoolean());
+
+        // pos_payments has no JSON column, so a payload is never written into its amount.
+        Assert.False(Json(_bridge.SaveGenericEntity("pos_payments", "p1", "s1", "{\"amount\":5}")).GetProperty("success").GetBoolean());
+        Assert.False(Json(_bridge.GetGenericEntities("pos_payments", "s1")).GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
     public void BatchThatFailsWritesNothing()
     {
         Assert.False(Json(_bridge.SaveBatchEntities("categories", "s1", "{\"id\":\"k1\"}")).GetProperty("success").GetBoolean());
