@@ -110,7 +110,9 @@ public static class UpdaterService
             }
 
             // Yeni sürüm bulundu: Kullanıcıyı modal pencereyle uyar
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            // InvokeAsync hands back the lambda's task; awaiting that too holds the lock until an
+            // accepted download has finished.
+            await await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 var result = MessageBox.Show(
                     owner!,
@@ -144,11 +146,12 @@ public static class UpdaterService
         // En güncel exe dosyasının adresi
         var downloadUrl = $"{UpdateBaseUrl}{downloadPath}?t={cacheBust}";
         var tempExe = Path.Combine(Path.GetTempPath(), $"AlmeBex_Latest_{newVersion}.exe");
+        DownloadProgressWindow? progress = null;
 
         try
         {
             // İndirme İlerleme penceresini aç
-            var progress = new DownloadProgressWindow(owner);
+            progress = new DownloadProgressWindow(owner);
             progress.Show();
 
             using var downloadClient = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
@@ -198,8 +201,8 @@ echo AlmeBex En Son Surume Guncelleniyor: v{newVersion}
 echo Lutfen bekleyin, eski surecler kapatiliyor...
 echo ========================================================
 
-:: Calisan eski Kiosk ve Donanim kopru sureclerini zorla sonlandir
-taskkill /F /IM AlmeBex.exe /T >nul 2>&1
+:: Calisan eski Kiosk ve Donanim kopru sureclerini zorla sonlandir (kiosk /T olmadan: bu betik onun alt sureci)
+taskkill /F /IM AlmeBex.exe >nul 2>&1
 taskkill /F /IM NexPrintBridge.exe /T >nul 2>&1
 timeout /t 2 /nobreak >nul
 
@@ -225,7 +228,8 @@ exit /b 0
 
 :copy_failed
 echo HATA: Guncel dosya kopyalanamadi! Lutfen uygulamayi Yonetici olarak calistirip tekrar deneyin.
-pause
+:: Kiosk kapali kalmasin: eski surum yeniden baslatilir
+start """" ""{currentExe}""
 exit /b 1";
 
             await File.WriteAllTextAsync(batchPath, batchText, Encoding.UTF8);
@@ -249,6 +253,7 @@ exit /b 1";
         }
         catch (Exception ex)
         {
+            progress?.Close();
             MessageBox.Show(
                 owner,
                 "Güncelleme indirilemedi:\n" + ex.Message,
