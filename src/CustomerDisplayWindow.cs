@@ -55,7 +55,9 @@ public class CustomerDisplayWindow : Window
                 // handler already in place.
                 webView.Source = new Uri(CustomerDisplayUrl);
             }
-            catch (Exception) { }
+            // A display that cannot show the page closes rather than stay blank on the customer's
+            // screen.
+            catch (Exception) { Close(); }
         };
     }
 }
