@@ -65,7 +65,7 @@ namespace AlmeBex
                         point: endPt,
                         size: new Size(rx, ry),
                         rotationAngle: 0,
-                        isLargeArc: (EndAngle - StartAngle) > 180,
+                        isLargeArc: ((EndAngle - StartAngle) % 360 + 360) % 360 > 180,
                         sweepDirection: SweepDirection.Clockwise,
                         isStroked: true,
                         isSmoothJoin: true);
