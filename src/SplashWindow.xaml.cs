@@ -36,7 +36,7 @@ namespace AlmeBex
                 Source = new System.Windows.Media.Imaging.BitmapImage(
                     new Uri("pack://application:,,,/assets/logo.png")),
                 MaxWidth = 300,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = new ScaleTransform(1, 1),
             };
@@ -117,7 +117,7 @@ namespace AlmeBex
         /// cycle lasts twice durationSecs, so a 1.0 value gives a 2-second pulse.
         /// </summary>
         private static void AnimateDouble(
-            System.Windows.Media.Animation.IAnimatable target,
+            IAnimatable target,
             DependencyProperty property,
             double from, double to, double durationSecs, bool autoReverse)
         {
